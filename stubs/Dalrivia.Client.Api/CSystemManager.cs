@@ -193,6 +193,7 @@ namespace Dalrivia.Client.Api
 				while(true)
 				{
 					string[] message = EmsStandIn.Read(reader);
+					ISystemListener listener = systemListener;
 					TaskCompletionSource<string[]> reply;
 					if(message[0] == "reply")
 					{
@@ -206,10 +207,10 @@ namespace Dalrivia.Client.Api
 						COrderManager.GetInstance().Deliver(message[1], message[2]);
 					else if(message[0] == "server")
 						CServerManager.GetInstance().Deliver(message[1], message[2..]);
-					else if(systemListener != null && message[1] == "created")
-						systemListener.OnClusterCreated(message[2], Int32.Parse(message[3]));
-					else if(systemListener != null)
-						systemListener.OnClusterDeleted(message[2], Int32.Parse(message[3]));
+					else if(listener != null && message[1] == "created")
+						listener.OnClusterCreated(message[2], Int32.Parse(message[3]));
+					else if(listener != null)
+						listener.OnClusterDeleted(message[2], Int32.Parse(message[3]));
 				}
 			}
 			catch(System.Exception e)
@@ -218,8 +219,9 @@ namespace Dalrivia.Client.Api
 				if(connection != tcp)
 					return;
 				connection = null;
-				if(systemListener != null)
-					systemListener.OnSystemException(new CSystemException("Lost the connection to the eMS: " + e.Message, e));
+				ISystemListener listener = systemListener;
+				if(listener != null)
+					listener.OnSystemException(new CSystemException("Lost the connection to the eMS: " + e.Message, e));
 			}
 		}
 	}

@@ -11,8 +11,8 @@ namespace Dalrivia.Test.Client.Api
 			using ConsoleRun run = new ConsoleRun();
 			run.Type("subo prodorder.xml").Expect("--- prodorder.xml\n<OrderStatus OrderId=\"P1\" State=\"Pending\"");
 			run.Expect("CProductionOrderDescription: OrderId=P1, ClientId=c1");
-			run.Expect("State=\"InProcess\" Server=\"PS1\" CopiesDone=\"1\" Copies=\"2\"");
-			run.Expect("State=\"Completed\" Server=\"PS1\" CopiesDone=\"2\" Copies=\"2\"");
+			run.Expect("State=\"InProcess\" Server=\"PS1\" CopiesDone=\"1\" Copies=\"3\"");
+			run.Expect("State=\"Completed\" Server=\"PS1\" CopiesDone=\"3\" Copies=\"3\"");
 			run.Type("subo imageorder.xml nonDurable").Expect("--- imageorder.xml\n<OrderStatus OrderId=\"I1\" State=\"Pending\"");
 			run.Expect("State=\"Completed\" Server=\"IS1\" CopiesDone=\"1\" Copies=\"1\"");
 			run.Quit();
@@ -23,7 +23,7 @@ namespace Dalrivia.Test.Client.Api
 		{
 			using ConsoleRun run = new ConsoleRun();
 			run.Type("subod prodorder.xml nonDurable").Expect("CProductionOrderDescription: OrderId=P1, ClientId=c1, " +
-				"Originator=operator, Priority=5, TargetCluster=ClusterA, TargetServer=, Copies=2, TargetLine=1, InputBin=1, " +
+				"Originator=operator, Priority=5, TargetCluster=ClusterA, TargetServer=, Copies=3, TargetLine=1, InputBin=1, " +
 				"Mailslot=2, MediaType=CDR, MediaSize=700, Action=Burn");
 			run.Expect("OrderId=\"P1\" State=\"Completed\"");
 			run.Quit();

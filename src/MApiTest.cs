@@ -34,8 +34,8 @@ namespace Dalrivia.Test.Client.Api
 
 		public void processCommands()
 		{
-			// The loop never ends on its own; only the quit command leaves it, through
-			// Environment.Exit.
+			// Only the quit command leaves the loop, through Environment.Exit; the end of the input
+			// quits in the same way.
 			while (true)
 			{   
 				Console.Write("\n> ");
@@ -45,6 +45,8 @@ namespace Dalrivia.Test.Client.Api
 				try 
 				{
 					string line = Console.In.ReadLine();
+					if(line == null)
+						line = "q";
 					processCommand(line);		
 				} 
 				catch(Exception e) 
@@ -752,7 +754,8 @@ namespace Dalrivia.Test.Client.Api
       r.WhitespaceHandling = WhitespaceHandling.None;
 
       // Make this a validating reader
-      XmlValidatingReader Reader = new XmlValidatingReader(r);
+      // Disposed however the method is left, so a file that fails to read is still closed.
+      using XmlValidatingReader Reader = new XmlValidatingReader(r);
       // DTD validation problems only reach TestValidationHandler, which prints them; reading
       // carries on, so an invalid file still yields a description.
       Reader.ValidationType = ValidationType.DTD;

@@ -12,6 +12,10 @@ namespace Dalrivia.Test.Client.Api
 			run.Expect("Connected.\n\n> ");
 			Assert.Contains("True", run.Type("isconn").Expect("\n> "));
 			Assert.Contains("Disconnecting ...", run.Quit());
+
+			using ConsoleRun piped = new ConsoleRun();
+			piped.Type("isconn").EndInput().WaitForExit();
+			piped.Expect("Disconnecting ...\nDone.");
 		}
 
 		[Fact]

@@ -86,6 +86,13 @@ namespace Dalrivia.Test.Client.Api
 			return last;
 		}
 
+		/// <summary>Ends the console's input, as at the end of a piped file.</summary>
+		public ConsoleRun EndInput()
+		{
+			process.StandardInput.Close();
+			return this;
+		}
+
 		public int WaitForExit()
 		{
 			Assert.True(process.WaitForExit(20000));
@@ -102,7 +109,7 @@ namespace Dalrivia.Test.Client.Api
 
 		public void Dispose()
 		{
-			// The console loops forever at the end of its input, so one that a failed test leaves is killed.
+			// A console that a failed test leaves running is killed.
 			if(!process.HasExited)
 				process.Kill();
 			Ems.Stop();

@@ -770,12 +770,12 @@ namespace Dalrivia.Test.Client.Api
       if (Reader.Name.Equals("ImageOrder") &&
 				( Reader.NodeType == XmlNodeType.Element ))
 			{
-				desc = new CImageOrderDescription();;
+				desc = new CImageOrderDescription();
       }
 			else if (Reader.Name.Equals("ProductionOrder") &&
 				( Reader.NodeType == XmlNodeType.Element ))
 			{
-				desc = (CProductionOrderDescription) new CProductionOrderDescription();
+				desc = new CProductionOrderDescription();
 			}
 
       // Read the attributes.

@@ -278,8 +278,8 @@ namespace Dalrivia.Test.Client.Api
 
 			// Any extra token after the file name, whatever its text, chooses SubmitOrder; with
 			// none, SubmitDurableOrder is used.
-			bool isDurable = tok.MoveNext();
-			if(isDurable) 
+			bool nonDurable = tok.MoveNext();
+			if(nonDurable) 
 				COrderManager.GetInstance().SubmitOrder(desc, text, new TestOrderStatusListener(fileName));
 			else 
 				COrderManager.GetInstance().SubmitDurableOrder(desc, text, new TestOrderStatusListener(fileName));
@@ -292,9 +292,9 @@ namespace Dalrivia.Test.Client.Api
 			string text = readText(fileName);
 			// As in submit, the mere presence of a further token selects SubmitOrder over
 			// SubmitDurableOrder; here the description is the one returned by the call.
-			bool isDurable = tok.MoveNext();
+			bool nonDurable = tok.MoveNext();
 			COrderDescription desc = null;
-			if(isDurable) 
+			if(nonDurable) 
 				desc = COrderManager.GetInstance().SubmitOrder(text, new TestOrderStatusListener(fileName));
 			else 
 				desc = COrderManager.GetInstance().SubmitDurableOrder(text, new TestOrderStatusListener(fileName));

@@ -901,7 +901,6 @@ namespace Dalrivia.Test.Client.Api
 			char[] array = {' ', '\t', '\n', '\r', '\f', '=', '"'};
 			StringTokenizer tokTemp = new StringTokenizer(xmlRequest, array);
 			string element;
-			string returnString;
 			while(tokTemp.MoveNext())
 			{
 				element = tokTemp.Current;
@@ -911,10 +910,8 @@ namespace Dalrivia.Test.Client.Api
 			// The first step lands on the empty token between '=' and the opening quote; the
 			// second reaches the value itself.
 			tokTemp.MoveNext();
-			returnString = tokTemp.Current;
 			tokTemp.MoveNext();
-			returnString = tokTemp.Current;
-			return returnString;
+			return tokTemp.Current;
 		}
 
 		//The main entrypoint.

@@ -898,8 +898,8 @@ namespace Dalrivia.Test.Client.Api
 		{
 			// Besides whitespace, '=' and '"' also split, so ServerId="abc" yields the tokens
 			// "ServerId", "", "abc", "".
-			char[] array = {' ', '\t', '\n', '\r', '\f', '=', '"'};
-			StringTokenizer tokTemp = new StringTokenizer(xmlRequest, array);
+			char[] delimiters = {' ', '\t', '\n', '\r', '\f', '=', '"'};
+			StringTokenizer tokTemp = new StringTokenizer(xmlRequest, delimiters);
 			string element;
 			while(tokTemp.MoveNext())
 			{
@@ -955,8 +955,8 @@ namespace Dalrivia.Test.Client.Api
 		/// to separate the given input string into tokens.</summary>
 		public StringTokenizer(string source) 
 		{
-			char[] array = {' ', '\t', '\n', '\r', '\f'};
-			elements = source.Split(array);
+			char[] delimiters = {' ', '\t', '\n', '\r', '\f'};
+			elements = source.Split(delimiters);
 			iter = new TokenEnumerator(this);
 		}
 	
@@ -992,23 +992,23 @@ namespace Dalrivia.Test.Client.Api
 
 		public class TokenEnumerator : IEnumerator
 		{
-			private StringTokenizer t;
+			private StringTokenizer tokenizer;
 			/// <summary>
 			/// Starts before the first element, so Current is valid only after MoveNext has
 			/// returned true.
 			/// </summary>
 			private int position = -1;
 
-			public TokenEnumerator(StringTokenizer t)
+			public TokenEnumerator(StringTokenizer tokenizer)
 			{
-				this.t = t;
+				this.tokenizer = tokenizer;
 			}
 
 			public bool MoveNext()
 			{
 				// Stops advancing at the last element; once MoveNext returns false, Current keeps
 				// returning that last element.
-				if (position < t.elements.Length - 1)
+				if (position < tokenizer.elements.Length - 1)
 				{
 					position++;
 					return true;
@@ -1026,7 +1026,7 @@ namespace Dalrivia.Test.Client.Api
 			{
 				get
 				{
-					return t.elements[position];
+					return tokenizer.elements[position];
 				}
 			}
 
@@ -1034,7 +1034,7 @@ namespace Dalrivia.Test.Client.Api
 			{
 				get
 				{
-					return t.elements[position];
+					return tokenizer.elements[position];
 				}
 			}
 		}
